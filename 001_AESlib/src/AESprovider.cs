@@ -34,7 +34,7 @@ namespace AESlib
             }
             else
             {
-                throw new Exception(inPathFile + "is not a SALTED input file!");
+                throw new Exception(inPathFile + " is not a SALTED input file!");
             }
             passwordDeriveBytes();
         }
@@ -44,6 +44,7 @@ namespace AESlib
         {
             int bytesLen = (int) _inFileStream.Length;
             int position = 0;
+            int bytesRead;
             byte[] bytes = new byte[bytesLen];
             RijndaelManaged rij = null;
             ICryptoTransform decryptor = null;
@@ -55,7 +56,10 @@ namespace AESlib
                 rij = new RijndaelManaged();
                 decryptor = rij.CreateDecryptor(_key, _iv);
                 cryptoStream = new CryptoStream(_inFileStream, decryptor, CryptoStreamMode.Read);
-                position = cryptoStream.Read(bytes, 0, bytesLen);
+                while ((bytesRead = cryptoStream.Read(bytes, position, bytesLen - position)) > 0)
+                {
+                    position += bytesRead;
+                }
             }
             catch(Exception)
             {
