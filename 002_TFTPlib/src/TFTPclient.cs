@@ -179,9 +179,8 @@ namespace TFTPlib
 				SocketType.Dgram,
 				ProtocolType.Udp );
 
-			// Connecting the UDP socket lets Send and Receive be called without giving an endpoint
-			// each time.
-			_socket.Connect( _ipEndPoint );
+			// The socket is not connected here: the server answers from a transfer port of its own,
+			// and appendPacket connects to the source of its first reply.
 
 			// Set timeout on socket connection.
 			_socket.SetSocketOption( SocketOptionLevel.Socket,
@@ -279,10 +278,10 @@ namespace TFTPlib
 
 				// Check to see if this is because file not found.
 				SocketErrorCodes sockErrCode =
-					( SocketErrorCodes ) sockEx.ErrorCode;
+					( SocketErrorCodes ) sockEx.SocketErrorCode;
 
 				string msg = "Socket Error #" +
-					sockEx.ErrorCode +
+					( int ) sockEx.SocketErrorCode +
 					" (" + sockErrCode.ToString() + ")";
 
 				throw new Exception( msg, sockEx );
@@ -325,11 +324,17 @@ namespace TFTPlib
 
 			// Peeking first gives the length of the waiting datagram without taking it from the
 			// queue. The second Receive then reads exactly that many bytes into the shared buffer.
-			int rawPacketLen = _socket.Receive( _rawPacket,
-				SocketFlags.Peek );
+			EndPoint remoteEndPoint = new IPEndPoint( _ipEndPoint.Address, 0 );
+			int rawPacketLen = _socket.ReceiveFrom( _rawPacket,
+				SocketFlags.Peek, ref remoteEndPoint );
 
 			_socket.Receive( _rawPacket,
 				0, rawPacketLen, 0 );
+
+			// The first reply comes from the server's transfer port: connecting to it sends the acks
+			// there and makes the kernel drop datagrams from any other sender.
+			if( !_socket.Connected )
+				_socket.Connect( remoteEndPoint );
 
 			_lastPacketType = TFTPpacket.getPacketType( _rawPacket );
 
@@ -407,9 +412,9 @@ namespace TFTPlib
 
 			byte[] rawOutputData = tftpPacket.rawPacket;
 
-			_socket.Send( rawOutputData,
+			_socket.SendTo( rawOutputData,
 				rawOutputData.Length,
-				0 );
+				0, _ipEndPoint );
 		}
 
 		private void sendTFTPack( TFTPpacketData dataPacket )

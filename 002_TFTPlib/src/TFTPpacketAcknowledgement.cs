@@ -41,15 +41,13 @@ namespace TFTPlib
 		}
 
 		/// <summary>
-		/// Joins the decimal text of the two bytes, e.g. 0 and 7 give "07", which is 7.
+		/// The two bytes are a 16-bit big-endian number, e.g. 1 and 0 give 256.
 		/// </summary>
 		public int blockNum
 		{
 			get
 			{
-				string strBlockNum = _blockNum[ 0 ].ToString() + _blockNum[ 1 ].ToString();
-
-				return Convert.ToUInt16( strBlockNum );
+				return ( _blockNum[ 0 ] << 8 ) | _blockNum[ 1 ];
 			}
 		}
 	}

@@ -23,8 +23,8 @@ namespace TFTPlib
 		protected byte[] _errMsg;
 		
 		/// <summary>
-		/// The message is every byte after the 4-byte header, including any trailing zero byte,
-		/// which then appears in errMsg.
+		/// The message is every byte after the 4-byte header; errMsg drops the zero byte that ends
+		/// it.
 		/// </summary>
 		public TFTPpacketError( byte[] rawPacket, int rawPacketLen )
 			: base()
@@ -64,7 +64,7 @@ namespace TFTPlib
 		{
 			get
 			{
-				return Encoding.UTF8.GetString( _errMsg );
+				return Encoding.UTF8.GetString( _errMsg ).TrimEnd( ( char ) separator );
 			}
 		}
 	}
