@@ -190,8 +190,8 @@ namespace XMLconfigLib
 
         public void deleteNode(string nodePath, string nodeName)
         {
-            // The parent is resolved separately because RemoveChild needs the direct parent. With
-            // an empty path, the parent lookup uses an empty expression.
+            // The parent is resolved separately because RemoveChild needs the direct parent. An
+            // empty path stands for the root element.
             XmlNode parentNode = getXmlNode(nodePath, string.Empty);
             XmlNode configNode = getXmlNode(nodePath, nodeName);
 
@@ -275,13 +275,13 @@ namespace XMLconfigLib
         /// <summary>
         /// An empty path gives just the name, an empty name gives just the path, and otherwise they
         /// are joined with "/". For example, ("db", "host") becomes "db/host". If both are empty,
-        /// the result is an empty expression.
+        /// the result is ".", the root element itself.
         /// </summary>
         private string getNodeLocation(string nodePath, string nodeName)
         {
             if (nodePath == string.Empty)
             {
-                return nodeName;
+                return (nodeName == string.Empty) ? "." : nodeName;
             }
             else if (nodeName == string.Empty)
             {
@@ -309,13 +309,13 @@ namespace XMLconfigLib
             if (currentNode == null)
             {
                 // Paths are split only at the last "/", so "a/b/c" becomes parent "a/b" and new
-                // element "c". An index of 0 or -1 means there is no parent segment and nothing is
-                // created.
+                // element "c". A path without "/" is a new child of the root element; a path that
+                // starts with "/" is not created.
                 int endOfPathIndex = nodePath.LastIndexOf("/");
 
-                if (endOfPathIndex > 0)
+                if (endOfPathIndex != 0)
                 {
-                    string newNodePath = nodePath.Substring(0, endOfPathIndex);
+                    string newNodePath = nodePath.Substring(0, Math.Max(endOfPathIndex, 0));
                     string newNodeName = nodePath.Substring(endOfPathIndex + 1);
                     XmlNode parentNode = buildXMLpath(newNodePath);
                     XmlNode newNode;
