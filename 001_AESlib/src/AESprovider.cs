@@ -34,6 +34,7 @@ namespace AESlib
             }
             else
             {
+                _inFileStream.Close();
                 throw new Exception(inPathFile + " is not a SALTED input file!");
             }
             passwordDeriveBytes();

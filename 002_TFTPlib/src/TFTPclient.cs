@@ -255,7 +255,7 @@ namespace TFTPlib
 					status == TFTPgetResult.Ignore );
 			
 				// A Done result can come from an error packet, so the last packet type decides
-				// whether the download actually succeeded.
+				// whether the download actually succeeded. Fail comes from any other packet type.
 				if( _lastPacketType == TFTPpacket.TFTPpacketType.Error )
 				{
 					TFTPpacketError tftpPacket =
@@ -265,7 +265,7 @@ namespace TFTPlib
 						"TFTP Server Error #" +
 						tftpPacket.errCode + ": " + tftpPacket.errMsg );
 				}
-				else if( _lastPacketType == TFTPpacket.TFTPpacketType.Unknown )
+				else if( status == TFTPgetResult.Fail )
 				{
 					throw new Exception(
 						"Unknown TFTP error at block #: " +
