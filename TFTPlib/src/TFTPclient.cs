@@ -209,8 +209,6 @@ namespace TFTPlib
 			_lastPacketType = TFTPpacket.TFTPpacketType.Unknown;
 			_lastTFTPpacket = null;
 			_bytesTransmitted = 0;
-			_lastBlockNum = 0;
-			_lastPacketType = TFTPpacket.TFTPpacketType.Unknown;
 		}
 
 		/// <summary>

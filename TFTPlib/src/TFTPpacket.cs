@@ -36,18 +36,18 @@ namespace TFTPlib
 		/// </summary>
 		public static TFTPpacketType getPacketType( byte[] data )
 		{
-			TFTPpacketType _typeOfPacket = TFTPpacketType.Unknown;
+			TFTPpacketType typeOfPacket = TFTPpacketType.Unknown;
 
 			try
 			{
 				string strOpCode = data[0].ToString() + data[1];
 
-				_typeOfPacket =
+				typeOfPacket =
 					( TFTPpacketType ) Convert.ToInt32( strOpCode );
 			}
 			catch {}
 
-			return _typeOfPacket;
+			return typeOfPacket;
 		}
 
 		/// <summary>

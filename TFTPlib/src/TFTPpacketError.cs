@@ -43,9 +43,9 @@ namespace TFTPlib
 			_errCode[ 0 ] = rawPacket[ index++ ];
 			_errCode[ 1 ] = rawPacket[ index++ ];
 
-			int rawPacketIndex = 0;
+			int errMsgIndex = 0;
 			while( index < rawPacketLen )
-				_errMsg[ rawPacketIndex++ ] = rawPacket[ index++ ];
+				_errMsg[ errMsgIndex++ ] = rawPacket[ index++ ];
 		}
 
 		public int errCode

@@ -41,13 +41,13 @@ namespace TFTPlib
 			for( int a = 0 ; a < fileName.Length ; ++a )
 				_rawPacket[ index++ ] = Convert.ToByte( fileName[ a ] );
 
-			_rawPacket[ index++ ] = 0x00;
+			_rawPacket[ index++ ] = separator;
 
 			string strTransferMode = tftpTransferMode.AsTFTPstring();
 			for( int a = 0 ; a < strTransferMode.Length ; ++a )
 				_rawPacket[ index++ ] = Convert.ToByte( strTransferMode[ a ] );
 			
-			_rawPacket[ index++ ] = 0x00;
+			_rawPacket[ index++ ] = separator;
 		}
 
 		public byte[] rawPacket
